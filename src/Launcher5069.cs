@@ -78,7 +78,7 @@ internal sealed class Launcher5069 : Form
         Label("SEU CLIENTE", 768, 76, 300, 22, 10.0f, muted);
         Label("Pronto para jogar", 764, 106, 330, 46, 24.0f, ink, true);
         connection.SetBounds(768, 206, 300, 24); connection.Text = "";
-        connection.Font = Ui(10.0f); connection.ForeColor = muted;
+        connection.Font = Ui(10.0f); connection.ForeColor = muted; Controls.Add(connection);
         Label("Resolução", 768, 266, 300, 23, 11.0f, muted);
         size.SetBounds(768, 294, 304, 38); size.Items.AddRange(new object[] { "1024 × 768", "800 × 600" });
         // GetPrivateProfileInt returns 0 when the file exists but lacks the key, so only a stored
