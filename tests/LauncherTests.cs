@@ -238,13 +238,14 @@ public sealed class PatchUpdateTests : IDisposable
     readonly Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
     readonly HttpListener server = new HttpListener();
     readonly int port;
+    readonly Thread listening;
 
     public PatchUpdateTests()
     {
         Directory.CreateDirectory(root);
         var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
         server.Prefixes.Add("http://127.0.0.1:" + port + "/"); server.Start();
-        new Thread(() =>
+        listening = new Thread(() =>
         {
             while (server.IsListening)
             {
@@ -257,10 +258,11 @@ public sealed class PatchUpdateTests : IDisposable
                 }
                 catch { }
             }
-        }) { IsBackground = true }.Start();
+        });
+        listening.Start();
     }
 
-    public void Dispose() { server.Close(); Directory.Delete(root, true); }
+    public void Dispose() { server.Stop(); server.Close(); listening.Join(); Directory.Delete(root, true); }
 
     static string Hash(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
