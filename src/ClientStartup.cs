@@ -56,7 +56,8 @@ internal static class ClientStartup
 
                 string ready = Path.Combine(root, "tools/launcher/startup-" + Process.GetCurrentProcess().Id + ".ready");
                 File.WriteAllText(ready, gameProcess.Id.ToString());
-                gameProcess.Exited += delegate { try { File.Delete(ready); } catch { } };
+                gameProcess.Exited += delegate { try { File.Delete(ready); } catch { } application.Dispatcher.BeginInvoke(new Action(() => application.Shutdown())); };
+                gameProcess.EnableRaisingEvents = true;
             };
 
             SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext());

@@ -228,6 +228,8 @@ internal sealed class Launcher5069 : Form
                     }
                 }
                 catch (ArgumentException) { }
+                catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
             }
         }
         if (startupProcess != null && startupProcess.HasExited)
@@ -322,7 +324,7 @@ internal sealed class Launcher5069 : Form
             }
             step = "abrir auxiliar Settings";
             Process.Start(new ProcessStartInfo(helper, "\"" + Path.Combine(root, "Conquer.exe") + "\"")
-            { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true });
+            { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true }).Dispose();
             step = "abrir rotina interna do cliente";
             startupProcess = Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--client-core")
             { WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true });
