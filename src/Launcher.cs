@@ -39,7 +39,7 @@ static class WideRender
 
     public static int Apply(string root, string screenIni, bool fullScreen)
     {
-        string config = Path.Combine(root, "ini/GameSetup.ini");
+        string gameSetup = Path.Combine(root, "ini/GameSetup.ini");
         StringBuilder raw = new StringBuilder(32);
         GetPrivateProfileString("Screen", "WideScale", "1", raw, 32, screenIni);
         double scale;
@@ -49,15 +49,15 @@ static class WideRender
         DEVMODE mode = new DEVMODE { Size = (short)Marshal.SizeOf(typeof(DEVMODE)) };
         if (!fullScreen || scale < 1 || !EnumDisplaySettings(null, -1, ref mode) || mode.PelsHeight <= 768)
         {
-            WritePrivateProfileString("ScreenMode", "WideWidth", null, config);
-            WritePrivateProfileString("ScreenMode", "WideHeight", null, config);
+            WritePrivateProfileString("ScreenMode", "WideWidth", null, gameSetup);
+            WritePrivateProfileString("ScreenMode", "WideHeight", null, gameSetup);
             return 5;
         }
         int height = Math.Max(768, (int)Math.Round(mode.PelsHeight / scale));
         int width = Math.Max(1024, (int)Math.Round(height * (double)mode.PelsWidth / mode.PelsHeight) / 2 * 2);
         WriteWideGui(root, width, height);
-        WritePrivateProfileString("ScreenMode", "WideWidth", width.ToString(), config);
-        WritePrivateProfileString("ScreenMode", "WideHeight", height.ToString(), config);
+        WritePrivateProfileString("ScreenMode", "WideWidth", width.ToString(), gameSetup);
+        WritePrivateProfileString("ScreenMode", "WideHeight", height.ToString(), gameSetup);
         return (width == mode.PelsWidth && height == mode.PelsHeight) ? 2 : 5;
     }
 

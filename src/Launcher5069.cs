@@ -92,7 +92,7 @@ internal sealed class Launcher5069 : Form
         int savedScreenMode = File.Exists(ScreenIni) ? (int)GetPrivateProfileInt("Screen", "Mode", -1, ScreenIni) : -1;
         // A stored Mode of -1 or less, or no ini file at all, falls back to the FullScreen flag in
         // config.json. Otherwise 0 or 1 means window and 2 or more means fullscreen, because
-        // LaunchGame stores the pixel size returned by WideRender.Apply rather than the raw mode
+        // LaunchGame stores the mode returned by WideRender.Apply (2 or 5) rather than the raw mode
         // value.
         mode.SelectedIndex = savedScreenMode < 0 ? (Flag("FullScreen") ? 1 : 0) : (savedScreenMode >= 2 ? 1 : 0);
         Styled(mode);
@@ -281,19 +281,19 @@ internal sealed class Launcher5069 : Form
         string step = "backup das configurações";
         try
         {
-            string config = Path.Combine(root, "config.json");
-            string backup = config + ".before-own-launcher.bak";
+            string configFile = Path.Combine(root, "config.json");
+            string backup = configFile + ".before-own-launcher.bak";
             // The backup is made only once, so it keeps the config.json from before this launcher
             // first wrote it. Later launches never overwrite it.
-            if (!File.Exists(backup)) File.Copy(config, backup);
+            if (!File.Exists(backup)) File.Copy(configFile, backup);
             bool wide = size.SelectedIndex == 0;
-            this.config["HighResolution"] = wide;
-            this.config["FHDResolution"] = false;
+            config["HighResolution"] = wide;
+            config["FHDResolution"] = false;
             // FullScreen in config.json is always saved as false; the real display mode travels
             // through ScreenMode5069.ini instead. Because the constructor only reads this flag
             // when the ini has no Mode key, it matters only before the first launch.
-            this.config["FullScreen"] = false;
-            this.config["FPSUnlock"] = false;
+            config["FullScreen"] = false;
+            config["FPSUnlock"] = false;
             step = "salvar modo de tela";
             Directory.CreateDirectory(Path.GetDirectoryName(ScreenIni));
             WritePrivateProfileString("Screen", "Size", wide ? "1024" : "800", ScreenIni);
@@ -304,16 +304,16 @@ internal sealed class Launcher5069 : Form
             step = "salvar resolucao da tela cheia";
             // The last argument is true only for 1024 × 768 in fullscreen; 800 × 600 never asks
             // for the wide render, whatever mode is chosen.
-            var actualSize = WideRender.Apply(
+            var fullScreenMode = WideRender.Apply(
                 root,
                 ScreenIni,
                 wide && ScreenModeValues[mode.SelectedIndex] != 0);
-            // Window mode writes 0; fullscreen writes the size WideRender.Apply returned, which
+            // Window mode writes 0; fullscreen writes the mode WideRender.Apply returned, which
             // the constructor reads back as 2 or more and treats as fullscreen.
             WritePrivateProfileString("Screen", "Mode",
-                (ScreenModeValues[mode.SelectedIndex] == 0 ? 0 : actualSize).ToString(), ScreenIni);
+                (ScreenModeValues[mode.SelectedIndex] == 0 ? 0 : fullScreenMode).ToString(), ScreenIni);
             step = "salvar config.json";
-            File.WriteAllText(config, new JavaScriptSerializer().Serialize(this.config), new UTF8Encoding(false));
+            File.WriteAllText(configFile, new JavaScriptSerializer().Serialize(config), new UTF8Encoding(false));
             if (direct)
             {
                 step = "abrir o cliente";
