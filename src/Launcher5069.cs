@@ -60,8 +60,7 @@ internal sealed class Launcher5069 : Form
         AutoScaleMode = AutoScaleMode.None;
         BackColor = Color.FromArgb(14, 25, 36);
         DoubleBuffered = true;
-        var serializer = new JavaScriptSerializer();
-        config = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "config.json")));
+        config = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, "config.json")));
         object rawServer;
         if (config.TryGetValue("DefaultServer", out rawServer) && rawServer is Dictionary<string, object>)
         {
@@ -143,11 +142,10 @@ internal sealed class Launcher5069 : Form
             notice.Text = "Verificando atualizações...";
             // The progress callback runs on a worker thread, so it marshals to the UI thread.
             // Exceptions are swallowed in case the form is already gone.
-            var updateTask = Task.Run(() => PatchUpdate.Run(root, message =>
+            var update = await Task.Run(() => PatchUpdate.Run(root, message =>
             {
                 try { BeginInvoke(new Action(() => notice.Text = message)); } catch { }
             }));
-            var update = await updateTask;
             // The form may have been closed during the await; touching controls after that would
             // throw.
             if (IsDisposed) return;
@@ -158,8 +156,7 @@ internal sealed class Launcher5069 : Form
         updating = false;
         play.Visible = mode.Visible = size.Visible = true;
         UpdateClientState();
-        var task = Task.Run(() => CheckServer());
-        bool available = await task;
+        bool available = await Task.Run(() => CheckServer());
         if (IsDisposed) return;
         connection.Text = available ? "Servidor disponível" : "Servidor local indisponível";
         connection.ForeColor = available ? Color.FromArgb(158, 199, 165) : muted;
